@@ -1,21 +1,39 @@
 namespace WindowsFormsApp1.Tests
 {
     using System;
+    using System.Collections.Generic;
     using System.Diagnostics;
     using System.IO;
+    using System.Linq;
     using System.Reflection;
     using System.Threading;
     using System.Windows.Forms;
+    using Stubs;
     using Xunit;
 
     /// <summary>
-    /// Each test runs in a working folder of its own, where the ports are, and builds Form1 as
-    /// Program.Main does, on a thread with a Windows Forms synchronization context.
+    /// Each test runs in a working folder of its own, where the ports are, with stubs/ on PATH, and
+    /// builds Form1 as Program.Main does, on a thread with a Windows Forms synchronization context.
     /// </summary>
     public abstract class FormFixture : IDisposable
     {
+        private static readonly string ImagePath = Path.Combine(Application.StartupPath, "SlaveMachine.bin");
         private readonly string oldFolder = Environment.CurrentDirectory;
+        private byte[] oldImage;
         private Form1 form;
+        private Device device;
+        private System.Windows.Forms.Timer dismisser;
+
+        static FormFixture()
+        {
+            string folder = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(folder, "stubs")))
+            {
+                folder = Path.GetDirectoryName(folder.TrimEnd('/'));
+            }
+            string path = Path.Combine(folder, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
 
         protected FormFixture()
         {
@@ -26,12 +44,21 @@ namespace WindowsFormsApp1.Tests
 
         protected string Folder { get; }
 
+        /// <summary>The captions of the message boxes that were shown and dismissed.</summary>
+        protected List<string> MessageBoxes { get; } = new List<string>();
+
         public virtual void Dispose()
         {
+            this.dismisser?.Dispose();
             if (this.form != null && !this.form.IsDisposed)
             {
                 this.form.Close();
                 this.form.Dispose();
+            }
+            this.device?.Dispose();
+            if (this.oldImage != null)
+            {
+                File.WriteAllBytes(ImagePath, this.oldImage);
             }
             Environment.CurrentDirectory = this.oldFolder;
             Directory.Delete(this.Folder, true);
@@ -48,15 +75,6 @@ namespace WindowsFormsApp1.Tests
             return (T)common.GetField(name, BindingFlags.Static | BindingFlags.Public).GetValue(null);
         }
 
-        protected Form1 Start()
-        {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            this.form = new Form1();
-            this.form.Show();
-            Application.DoEvents();
-            return this.form;
-        }
-
         /// <summary>Pumps messages until the condition holds, for at most ten seconds.</summary>
         protected static void WaitFor(Func<bool> condition)
         {
@@ -67,6 +85,77 @@ namespace WindowsFormsApp1.Tests
                 Application.DoEvents();
                 Thread.Sleep(10);
             }
+        }
+
+        /// <summary>Pumps messages for the given time.</summary>
+        protected static void Pump(int milliseconds)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (watch.ElapsedMilliseconds < milliseconds)
+            {
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+        }
+
+        /// <summary>An image of random bytes of the given length.</summary>
+        protected static byte[] Image(int length)
+        {
+            byte[] image = new byte[length];
+            new Random(length).NextBytes(image);
+            return image;
+        }
+
+        /// <summary>Puts the test's own image beside the test exe, where Form1 loads it from.</summary>
+        protected void UseImage(byte[] image)
+        {
+            this.oldImage = this.oldImage ?? File.ReadAllBytes(ImagePath);
+            File.WriteAllBytes(ImagePath, image);
+        }
+
+        protected Device StartDevice()
+        {
+            this.device = new Device("COM5");
+            return this.device;
+        }
+
+        protected Form1 Start()
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            this.form = new Form1();
+            this.form.Show();
+            Application.DoEvents();
+            // A user's OK on every message box: its caption is noted and it is closed.
+            this.dismisser = new System.Windows.Forms.Timer { Interval = 50 };
+            this.dismisser.Tick += (sender, e) =>
+            {
+                foreach (Form open in new List<Form>(Application.OpenForms.Cast<Form>()))
+                {
+                    if (open != this.form)
+                    {
+                        this.MessageBoxes.Add(open.Text);
+                        open.Close();
+                    }
+                }
+            };
+            this.dismisser.Start();
+            return this.form;
+        }
+
+        protected static void Click(Form1 form, string button)
+        {
+            Field<Button>(form, button).PerformClick();
+        }
+
+        /// <summary>Clicks 打开串口 on the device's port and waits for the probe to end.</summary>
+        protected Form1 Open(Device device)
+        {
+            Form1 form = this.Start();
+            Assert.Equal("COM5", Field<ComboBox>(form, "comboBox1").Text);
+            Click(form, "button4");
+            WaitFor(() => device.Commands.Count == 7 && !Common<bool>("Inquire_EN"));
+            Pump(100);
+            return form;
         }
     }
 }

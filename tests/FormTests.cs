@@ -22,5 +22,57 @@ namespace WindowsFormsApp1.Tests
             Assert.Equal(1056, Common<int>("Send_size"));
             Assert.Equal(40, Common<int>("Page_size"));
         }
+
+        [Fact]
+        public void AnImageOfExactlyWholeFramesIsNotPadded()
+        {
+            this.UseImage(Image(48 + 56 * 3));
+
+            this.Start();
+
+            Assert.Equal(216, Common<int>("Send_size"));
+            Assert.Equal(10, Common<int>("Page_size"));
+        }
+
+        [Fact]
+        public void DroppingTheListDownListsAPortThatAppearedAfterTheStart()
+        {
+            Form1 form = this.Start();
+            ComboBox ports = Field<ComboBox>(form, "comboBox1");
+            Assert.Empty(ports.Items);
+            File.WriteAllText("COM4", "");
+
+            ports.DroppedDown = true;
+            Application.DoEvents();
+
+            Assert.Equal(new object[] { "COM4" }, ports.Items.Cast<object>().ToArray());
+        }
+
+        [Fact]
+        public void ClearEmptiesTheLog()
+        {
+            Form1 form = this.Start();
+            TextBox log = Field<TextBox>(form, "textBox1");
+            log.AppendText("打开串口\r\n");
+
+            Click(form, "button5");
+
+            Assert.Equal("", log.Text);
+        }
+
+        [Fact]
+        public void APortNameThatIsNotThereIsRefusedWithoutRunningAvrdude()
+        {
+            Form1 form = this.Start();
+            Field<ComboBox>(form, "comboBox1").Text = "COM 9";
+
+            Click(form, "button4");
+
+            Assert.Equal(new[] { "错误0x01" }, this.MessageBoxes);
+            Assert.False(File.Exists("avrdude.log"));
+            Assert.Contains("串口打开失败", Field<TextBox>(form, "textBox1").Text);
+            Assert.Equal("硬件未连接", Field<Label>(form, "label6").Text);
+            Assert.True(Field<ComboBox>(form, "comboBox1").Enabled);
+        }
     }
 }

@@ -1,0 +1,90 @@
+namespace WindowsFormsApp1.Tests
+{
+    using System.IO;
+    using System.Linq;
+    using System.Windows.Forms;
+    using Stubs;
+    using Xunit;
+
+    /// <summary>The jobs that talk to the device stand-in on COM5 in the test's working folder.</summary>
+    public class DeviceTests : FormFixture
+    {
+        [Fact]
+        public void OpenFlashesTheBootLoaderAndProbesTheDevice()
+        {
+            Device device = this.StartDevice();
+
+            Form1 form = this.Open(device);
+
+            Assert.Contains("-P COM5 -U flash:w:UART_IIC_boot.hex", File.ReadAllText("avrdude.log"));
+            Assert.Equal(new byte[] { 200, 174, 164, 166, 177, 162, 174 }, device.Commands);
+            string log = Field<TextBox>(form, "textBox1").Text;
+            Assert.Contains("硬件信息", log);
+            Assert.Contains("版本号：21", log);
+            Assert.Contains("ID：1A2B", log);
+            Assert.Contains("配置一：01020304", log);
+            Assert.Contains("配置二：A1A2A3A4", log);
+            Assert.Contains("软件版本：2026121401", log);
+            Assert.Equal("硬件连接成功", Field<Label>(form, "label6").Text);
+            Assert.Empty(this.MessageBoxes);
+        }
+
+        [Fact]
+        public void ASecondClickClosesThePort()
+        {
+            Form1 form = this.Open(this.StartDevice());
+
+            Click(form, "button4");
+
+            Assert.Equal("硬件未连接", Field<Label>(form, "label6").Text);
+            Assert.Contains("关闭串口", Field<TextBox>(form, "textBox1").Text);
+            Assert.True(Field<ComboBox>(form, "comboBox1").Enabled);
+            Assert.Equal("打开串口", Field<Button>(form, "button4").Text);
+        }
+
+        [Fact]
+        public void UpdateUploadsTheImageAndClosesTheWindow()
+        {
+            byte[] image = Image(1001);
+            this.UseImage(image);
+            Device device = this.StartDevice();
+            Form1 form = this.Open(device);
+
+            Click(form, "button2");
+            WaitFor(() => form.IsDisposed);
+
+            Assert.Equal(new[] { "下载成功" }, this.MessageBoxes);
+            Assert.Equal(image, File.ReadAllBytes("received.bin"));
+            Assert.True(device.Commands.IndexOf(167) < device.Commands.LastIndexOf(171));
+            Assert.Equal(100, Field<ProgressBar>(form, "progressBar1").Value);
+        }
+
+        [Fact]
+        public void ClosingTheWindowWhileThePortIsOpenLeavesBootMode()
+        {
+            Device device = this.StartDevice();
+            Form1 form = this.Open(device);
+
+            form.Close();
+
+            WaitFor(() => device.Commands.Count == 8);
+            Assert.Equal(171, device.Commands.Last());
+        }
+
+        [Fact]
+        public void AReplyWithAWrongChecksumCancelsTheUpload()
+        {
+            Device device = this.StartDevice();
+            device.SpoilReplyToPage = 7;
+            Form1 form = this.Open(device);
+
+            Click(form, "button2");
+            WaitFor(() => Field<TextBox>(form, "textBox1").Text.Contains("校验不通过!0x04"));
+            Pump(300);
+
+            Assert.Equal(0, Field<ProgressBar>(form, "progressBar1").Value);
+            Assert.Equal(2, device.Commands.Count(command => command == 0));
+            Assert.Equal(0, device.Commands.Last());
+        }
+    }
+}
