@@ -120,10 +120,7 @@ namespace Stubs
         {
             byte command = frame[0];
             int page = frame[4] | frame[5] << 8;
-            lock (this.Commands)
-            {
-                this.Commands.Add(command);
-            }
+            this.Commands.Add(command);
             Console.WriteLine("command " + command + ", page " + page);
             byte[] reply = new byte[64];
             ushort sum = 0;
