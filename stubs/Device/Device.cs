@@ -70,9 +70,10 @@ namespace Stubs
                 e.Cancel = true;
                 stop.Set();
             };
-            using (new Device(args.Length > 0 ? args[0] : "COM5"))
+            string portName = args.Length > 0 ? args[0] : "COM5";
+            using (new Device(portName))
             {
-                Console.WriteLine("Device on " + (args.Length > 0 ? args[0] : "COM5") + "; Ctrl+C ends it.");
+                Console.WriteLine("Device on " + portName + "; Ctrl+C ends it.");
                 stop.WaitOne();
             }
         }
