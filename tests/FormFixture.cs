@@ -19,6 +19,7 @@ namespace WindowsFormsApp1.Tests
     {
         private static readonly string ImagePath = Path.Combine(Application.StartupPath, "SlaveMachine.bin");
         private readonly string oldFolder = Environment.CurrentDirectory;
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "updater-test-" + Guid.NewGuid().ToString("N"));
         private byte[] oldImage;
         private Form1 form;
         private Device device;
@@ -37,17 +38,14 @@ namespace WindowsFormsApp1.Tests
 
         protected FormFixture()
         {
-            this.Folder = Path.Combine(Path.GetTempPath(), "updater-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(this.Folder);
-            Environment.CurrentDirectory = this.Folder;
+            Directory.CreateDirectory(this.folder);
+            Environment.CurrentDirectory = this.folder;
         }
-
-        protected string Folder { get; }
 
         /// <summary>The captions of the message boxes that were shown and dismissed.</summary>
         protected List<string> MessageBoxes { get; } = new List<string>();
 
-        public virtual void Dispose()
+        public void Dispose()
         {
             this.dismisser?.Dispose();
             if (this.form != null && !this.form.IsDisposed)
@@ -61,7 +59,7 @@ namespace WindowsFormsApp1.Tests
                 File.WriteAllBytes(ImagePath, this.oldImage);
             }
             Environment.CurrentDirectory = this.oldFolder;
-            Directory.Delete(this.Folder, true);
+            Directory.Delete(this.folder, true);
         }
 
         protected static T Field<T>(Form1 form, string name)
@@ -129,7 +127,7 @@ namespace WindowsFormsApp1.Tests
             this.dismisser = new System.Windows.Forms.Timer { Interval = 50 };
             this.dismisser.Tick += (sender, e) =>
             {
-                foreach (Form open in new List<Form>(Application.OpenForms.Cast<Form>()))
+                foreach (Form open in Application.OpenForms.Cast<Form>().ToList())
                 {
                     if (open != this.form)
                     {
