@@ -14,9 +14,6 @@ namespace WindowsFormsApp1
         public Form1()
         {
             this.InitializeComponent();
-            // serialPort1_DataReceived updates controls from a worker thread; this switch stops
-            // that from throwing.
-            Control.CheckForIllegalCrossThreadCalls = false;
             this.serialPort1.Encoding = System.Text.Encoding.GetEncoding("GB2312");
             this.SearchAndAddSerialToComboBox(this.serialPort1, this.comboBox1);
             // With no ports found, Count − 1 is −1, which means no selection.
@@ -251,12 +248,17 @@ namespace WindowsFormsApp1
         }
 
         /// <summary>
-        /// Runs on a serial-port worker thread, not the UI thread. The UI calls here work only
-        /// because the constructor turned off the cross-thread check. It is raised once 64 bytes
-        /// are buffered (ReceivedBytesThreshold).
+        /// Raised on a serial-port worker thread once 64 bytes are buffered
+        /// (ReceivedBytesThreshold); it hands itself on to the UI thread, where the controls and
+        /// Common are used.
         /// </summary>
         private void serialPort1_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
+            if (this.InvokeRequired)
+            {
+                this.BeginInvoke(new SerialDataReceivedEventHandler(this.serialPort1_DataReceived), sender, e);
+                return;
+            }
             if (this.serialPort1.IsOpen)
             {
                 try
@@ -281,9 +283,9 @@ namespace WindowsFormsApp1
                                 {
                                     if (Common.uart_txbuf[0] == 0)
                                     {
-                                        // The next page is the one the device reports plus one. It
-                                        // comes from a single byte, so it never exceeds 256.
-                                        Common.Update_Page = (int)(Common.uart_rcvbuf[4] + 1);
+                                        // The next page is the one the device reports plus one,
+                                        // little-endian in bytes 4–5 as in the frames sent.
+                                        Common.Update_Page = (int)(Common.uart_rcvbuf[4] | Common.uart_rcvbuf[5] << 8) + 1;
                                         Common.Auto_Update_Falg = true;
                                         // Math.Min keeps the bar at most 100 while the page count
                                         // goes past Page_size on the last reply.
@@ -759,10 +761,14 @@ namespace WindowsFormsApp1
                 process.StartInfo.RedirectStandardError = true;
                 process.StartInfo.CreateNoWindow = true;
                 process.Start();
+                // Drained as it comes, so that avrdude never blocks on a full pipe.
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
                 process.StandardInput.WriteLine(text);
                 process.StandardInput.WriteLine("exit");
                 process.WaitForExit();
                 process.StandardInput.Close();
+                process.Dispose();
             }
             catch (Exception ex)
             {
@@ -785,8 +791,8 @@ namespace WindowsFormsApp1
         }
 
         /// <summary>
-        /// Process-wide state shared by the UI thread and the serial-port thread, with no locking.
-        /// uart_txbuf always holds the last frame sent, and Bin_CRC_UInt16 holds its checksum.
+        /// Process-wide state, used on the UI thread alone. uart_txbuf always holds the last frame
+        /// sent, and Bin_CRC_UInt16 holds its checksum.
         /// </summary>
         private struct Common
         {

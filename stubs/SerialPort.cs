@@ -17,7 +17,6 @@ namespace System.IO.Ports
         private FileStream stream;
         private Thread reader;
         private volatile bool closing;
-        private SynchronizationContext context;
 
         public SerialPort(IContainer container)
         {
@@ -44,8 +43,8 @@ namespace System.IO.Ports
         }
 
         /// <summary>
-        /// Opens PortName and starts the reader thread. DataReceived is later raised through the
-        /// SynchronizationContext current here, so the form's handler runs on the UI thread.
+        /// Opens PortName and starts the reader thread, which raises DataReceived, as .NET's
+        /// event thread does.
         /// </summary>
         public void Open()
         {
@@ -54,7 +53,6 @@ namespace System.IO.Ports
                 throw new InvalidOperationException("The port is already open.");
             }
             this.stream = new FileStream(this.PortName, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
-            this.context = SynchronizationContext.Current;
             this.closing = false;
             this.reader = new Thread(this.ReadLoop) { IsBackground = true, Name = "SerialPort " + this.PortName };
             this.reader.Start(this.stream);
@@ -151,31 +149,16 @@ namespace System.IO.Ports
                     Thread.Sleep(50);
                     continue;
                 }
+                int count;
                 lock (this.received)
                 {
                     this.received.AddRange(new ArraySegment<byte>(chunk, 0, n));
+                    count = this.received.Count;
                 }
-                if (this.context != null)
+                if (count >= this.ReceivedBytesThreshold)
                 {
-                    this.context.Post(this.RaiseDataReceived, null);
+                    this.DataReceived?.Invoke(this, null);
                 }
-                else
-                {
-                    this.RaiseDataReceived(null);
-                }
-            }
-        }
-
-        private void RaiseDataReceived(object state)
-        {
-            int count;
-            lock (this.received)
-            {
-                count = this.received.Count;
-            }
-            if (this.IsOpen && count >= this.ReceivedBytesThreshold)
-            {
-                this.DataReceived?.Invoke(this, null);
             }
         }
 

@@ -1,5 +1,7 @@
 namespace WindowsFormsApp1.Tests
 {
+    using System;
+    using System.Diagnostics;
     using System.IO;
     using System.Linq;
     using System.Windows.Forms;
@@ -30,6 +32,26 @@ namespace WindowsFormsApp1.Tests
         }
 
         [Fact]
+        public void OpenWaitsForAnAvrdudeThatPrintsMoreThanAPipeHolds()
+        {
+            // Undrained, its output fills the pipe and timeout stops it after 5 s, before it logs.
+            File.WriteAllText("avrdude", "#!/bin/sh\ntimeout 5 head -c 200000 /dev/zero >&2 && echo \"avrdude $*\" >> avrdude.log\n");
+            Process.Start("chmod", "+x avrdude").WaitForExit();
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", Environment.CurrentDirectory + Path.PathSeparator + path);
+            try
+            {
+                this.Open(this.StartDevice());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
+
+            Assert.Contains("-P COM5 -U flash:w:UART_IIC_boot.hex", File.ReadAllText("avrdude.log"));
+        }
+
+        [Fact]
         public void ASecondClickClosesThePort()
         {
             Form1 form = this.Open(this.StartDevice());
@@ -42,10 +64,13 @@ namespace WindowsFormsApp1.Tests
             Assert.Equal("打开串口", Field<Button>(form, "button4").Text);
         }
 
-        [Fact]
-        public void UpdateUploadsTheImageAndClosesTheWindow()
+        [Theory]
+        [InlineData(1001)]
+        // Past page 255: the page number the device reports takes two bytes.
+        [InlineData(7100)]
+        public void UpdateUploadsTheImageAndClosesTheWindow(int length)
         {
-            byte[] image = Image(1001);
+            byte[] image = Image(length);
             this.UseImage(image);
             Device device = this.StartDevice();
             Form1 form = this.Open(device);

@@ -145,14 +145,21 @@ namespace WindowsFormsApp1.Tests
             Field<Button>(form, button).PerformClick();
         }
 
-        /// <summary>Clicks 打开串口 on the device's port and waits for the probe to end.</summary>
+        /// <summary>
+        /// Clicks 打开串口 on the device's port, waits for the probe to end and checks that the
+        /// replies were shown on the window's own thread.
+        /// </summary>
         protected Form1 Open(Device device)
         {
             Form1 form = this.Start();
             Assert.Equal("COM5", Field<ComboBox>(form, "comboBox1").Text);
+            Thread window = Thread.CurrentThread;
+            bool elsewhere = false;
+            Field<TextBox>(form, "textBox1").TextChanged += (sender, e) => elsewhere |= Thread.CurrentThread != window;
             Click(form, "button4");
             WaitFor(() => device.Commands.Count == 7 && !Common<bool>("Inquire_EN"));
             Pump(100);
+            Assert.False(elsewhere, "the log changed on another thread");
             return form;
         }
     }

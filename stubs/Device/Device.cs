@@ -1,7 +1,7 @@
 // Stand-in for the device at the other end of the cable, which is not here. It opens a pseudo-terminal,
 // puts a link to it under the port's name (COM5 unless another is given) in the working folder, and
 // answers each 64-byte frame that the updater sends with one 64-byte frame: bytes 0-1 the wrapping 16-bit
-// sum of the frame received, byte 4 the page it acknowledges, and its own values for the probe. It keeps
+// sum of the frame received, bytes 4-5 the page it acknowledges, and its own values for the probe. It keeps
 // the image that an upload sends and writes it to received.bin in the working folder.
 namespace Stubs
 {
@@ -135,7 +135,8 @@ namespace Stubs
             }
             reply[0] = (byte)sum;
             reply[1] = (byte)(sum >> 8);
-            reply[4] = (byte)(frame[4] + 1);
+            reply[4] = (byte)(page + 1);
+            reply[5] = (byte)((page + 1) >> 8);
             switch (command)
             {
                 case 166:
