@@ -259,6 +259,12 @@ namespace WindowsFormsApp1
                 this.BeginInvoke(new SerialDataReceivedEventHandler(this.serialPort1_DataReceived), sender, e);
                 return;
             }
+            // The port may raise the event again before the frame is read here; that later call
+            // finds it gone and must not wait in Read for the next one.
+            if (this.serialPort1.IsOpen && this.serialPort1.BytesToRead < this.serialPort1.ReceivedBytesThreshold)
+            {
+                return;
+            }
             if (this.serialPort1.IsOpen)
             {
                 try

@@ -42,6 +42,17 @@ namespace System.IO.Ports
             get { return this.stream != null; }
         }
 
+        public int BytesToRead
+        {
+            get
+            {
+                lock (this.received)
+                {
+                    return this.received.Count;
+                }
+            }
+        }
+
         /// <summary>
         /// Opens PortName and starts the reader thread, which raises DataReceived, as .NET's
         /// event thread does.
@@ -149,13 +160,11 @@ namespace System.IO.Ports
                     Thread.Sleep(50);
                     continue;
                 }
-                int count;
                 lock (this.received)
                 {
                     this.received.AddRange(new ArraySegment<byte>(chunk, 0, n));
-                    count = this.received.Count;
                 }
-                if (count >= this.ReceivedBytesThreshold)
+                if (this.BytesToRead >= this.ReceivedBytesThreshold)
                 {
                     this.DataReceived?.Invoke(this, null);
                 }
