@@ -126,10 +126,7 @@ namespace WindowsFormsApp1
                 this.button4.Text = "打开串口";
                 this.comboBox1.Enabled = true;
                 Common.Inquire_EN = false;
-                DateTime now = DateTime.Now;
-                string text = " ";
-                text = now.ToLongTimeString().ToString();
-                this.textBox1.AppendText("\r\n" + text + " 关闭串口\r\n");
+                this.textBox1.AppendText("\r\n" + DateTime.Now.ToLongTimeString() + " 关闭串口\r\n");
                 return;
             }
             try
@@ -154,10 +151,7 @@ namespace WindowsFormsApp1
                 this.serialPort1.DiscardInBuffer();
                 this.button4.Text = "关闭串口";
                 this.comboBox1.Enabled = false;
-                DateTime now2 = DateTime.Now;
-                string text2 = " ";
-                text2 = now2.ToLongTimeString().ToString();
-                this.textBox1.AppendText("\r\n" + text2 + ":  打开串口\r\n");
+                this.textBox1.AppendText("\r\n" + DateTime.Now.ToLongTimeString() + ":  打开串口\r\n");
                 // Gives the device time after the port opens before the boot-mode frame is sent.
                 Thread.Sleep(250);
                 // 移动到引导模式
@@ -178,10 +172,7 @@ namespace WindowsFormsApp1
                 this.comboBox1.Enabled = true;
                 this.SearchAndAddSerialToComboBox(this.serialPort1, this.comboBox1);
                 MessageBox.Show("串口打开失败!", "错误0x01");
-                DateTime now2 = DateTime.Now;
-                string text3 = " ";
-                text3 = now2.ToLongTimeString().ToString();
-                this.textBox1.AppendText("*" + text3 + " 串口打开失败\n");
+                this.textBox1.AppendText("*" + DateTime.Now.ToLongTimeString() + " 串口打开失败\n");
             }
         }
 
@@ -233,7 +224,7 @@ namespace WindowsFormsApp1
                     // compares against it.
                     for (byte b = 0; b < 64; b += 1)
                     {
-                        Common.Bin_CRC_UInt16 += Common.uart_txbuf[(int)b];
+                        Common.Bin_CRC_UInt16 += Common.uart_txbuf[b];
                     }
                     this.serialPort1.Write(Common.uart_txbuf, 0, 64);
                     this.serialPort1.DiscardOutBuffer();
@@ -276,7 +267,7 @@ namespace WindowsFormsApp1
                     // A reply counts only if its first two bytes, little-endian, equal the
                     // checksum of the frame last sent. Any frame written after this point replaces
                     // that checksum.
-                    if (Common.Bin_CRC_UInt16 == (ushort)((int)Common.uart_rcvbuf[0] | (int)Common.uart_rcvbuf[1] << 8))
+                    if (Common.Bin_CRC_UInt16 == (Common.uart_rcvbuf[0] | Common.uart_rcvbuf[1] << 8))
                     {
                         if (Common.Bin_Update_Falg)
                         {
@@ -291,7 +282,7 @@ namespace WindowsFormsApp1
                                     {
                                         // The next page is the one the device reports plus one,
                                         // little-endian in bytes 4–5 as in the frames sent.
-                                        Common.Update_Page = (int)(Common.uart_rcvbuf[4] | Common.uart_rcvbuf[5] << 8) + 1;
+                                        Common.Update_Page = (Common.uart_rcvbuf[4] | Common.uart_rcvbuf[5] << 8) + 1;
                                         Common.Auto_Update_Falg = true;
                                         // Math.Min keeps the bar at most 100 while the page count
                                         // goes past Page_size on the last reply.
@@ -316,7 +307,7 @@ namespace WindowsFormsApp1
                                             Common.Bin_CRC_UInt16 = 0;
                                             for (byte k = 0; k < 64; k += 1)
                                             {
-                                                Common.Bin_CRC_UInt16 += Common.uart_txbuf[(int)k];
+                                                Common.Bin_CRC_UInt16 += Common.uart_txbuf[k];
                                             }
                                             this.serialPort1.Write(Common.uart_txbuf, 0, 64);
                                             this.serialPort1.DiscardOutBuffer();
@@ -339,7 +330,7 @@ namespace WindowsFormsApp1
                                 {
                                     // Reply to the 160 start frame: go straight to the first data
                                     // page.
-                                    Common.Update_Page = (int)(Common.uart_rcvbuf[4] + 1);
+                                    Common.Update_Page = Common.uart_rcvbuf[4] + 1;
                                     Common.Auto_Update_Falg = true;
                                     this.serialPort1_Writebytes();
                                 }
@@ -447,7 +438,7 @@ namespace WindowsFormsApp1
                 Common.Bin_CRC_UInt16 = 0;
                 for (byte b = 0; b < 64; b += 1)
                 {
-                    Common.Bin_CRC_UInt16 += Common.uart_txbuf[(int)b];
+                    Common.Bin_CRC_UInt16 += Common.uart_txbuf[b];
                 }
                 try
                 {
@@ -480,7 +471,7 @@ namespace WindowsFormsApp1
                 Common.Bin_CRC_UInt16 = 0;
                 for (byte b = 0; b < 64; b += 1)
                 {
-                    Common.Bin_CRC_UInt16 += (ushort)Common.uart_txbuf[(int)b];
+                    Common.Bin_CRC_UInt16 += Common.uart_txbuf[b];
                 }
                 try
                 {
@@ -520,7 +511,7 @@ namespace WindowsFormsApp1
                                 Common.Bin_CRC_UInt16 = 0;
                                 for (byte b = 0; b < 64; b += 1)
                                 {
-                                    Common.Bin_CRC_UInt16 += Common.uart_txbuf[(int)b];
+                                    Common.Bin_CRC_UInt16 += Common.uart_txbuf[b];
                                 }
                                 // Clears stale input only before the first probe so the first
                                 // reply lines up with this frame.
@@ -536,7 +527,7 @@ namespace WindowsFormsApp1
                                 Common.Bin_CRC_UInt16 = 0;
                                 for (byte b = 0; b < 64; b += 1)
                                 {
-                                    Common.Bin_CRC_UInt16 += Common.uart_txbuf[(int)b];
+                                    Common.Bin_CRC_UInt16 += Common.uart_txbuf[b];
                                 }
                                 this.serialPort1.Write(Common.uart_txbuf, 0, 64);
                                 this.serialPort1.DiscardOutBuffer();
@@ -549,7 +540,7 @@ namespace WindowsFormsApp1
                                 Common.Bin_CRC_UInt16 = 0;
                                 for (byte b = 0; b < 64; b += 1)
                                 {
-                                    Common.Bin_CRC_UInt16 += Common.uart_txbuf[(int)b];
+                                    Common.Bin_CRC_UInt16 += Common.uart_txbuf[b];
                                 }
                                 this.serialPort1.Write(Common.uart_txbuf, 0, 64);
                                 this.serialPort1.DiscardOutBuffer();
@@ -562,7 +553,7 @@ namespace WindowsFormsApp1
                                 Common.Bin_CRC_UInt16 = 0;
                                 for (byte b = 0; b < 64; b += 1)
                                 {
-                                    Common.Bin_CRC_UInt16 += Common.uart_txbuf[(int)b];
+                                    Common.Bin_CRC_UInt16 += Common.uart_txbuf[b];
                                 }
                                 this.serialPort1.Write(Common.uart_txbuf, 0, 64);
                                 this.serialPort1.DiscardOutBuffer();
@@ -575,7 +566,7 @@ namespace WindowsFormsApp1
                                 Common.Bin_CRC_UInt16 = 0;
                                 for (byte b = 0; b < 64; b += 1)
                                 {
-                                    Common.Bin_CRC_UInt16 += Common.uart_txbuf[(int)b];
+                                    Common.Bin_CRC_UInt16 += Common.uart_txbuf[b];
                                 }
                                 this.serialPort1.Write(Common.uart_txbuf, 0, 64);
                                 this.serialPort1.DiscardOutBuffer();
@@ -587,7 +578,7 @@ namespace WindowsFormsApp1
                                 Common.Bin_CRC_UInt16 = 0;
                                 for (byte b = 0; b < 64; b += 1)
                                 {
-                                    Common.Bin_CRC_UInt16 += Common.uart_txbuf[(int)b];
+                                    Common.Bin_CRC_UInt16 += Common.uart_txbuf[b];
                                 }
                                 this.serialPort1.Write(Common.uart_txbuf, 0, 64);
                                 this.serialPort1.DiscardOutBuffer();
@@ -628,7 +619,7 @@ namespace WindowsFormsApp1
                 Common.Bin_CRC_UInt16 = 0;
                 for (byte b = 0; b < 64; b += 1)
                 {
-                    Common.Bin_CRC_UInt16 += Common.uart_txbuf[(int)b];
+                    Common.Bin_CRC_UInt16 += Common.uart_txbuf[b];
                 }
                 try
                 {
@@ -661,7 +652,7 @@ namespace WindowsFormsApp1
                 Common.Bin_CRC_UInt16 = 0;
                 for (byte b = 0; b < 64; b += 1)
                 {
-                    Common.Bin_CRC_UInt16 += Common.uart_txbuf[(int)b];
+                    Common.Bin_CRC_UInt16 += Common.uart_txbuf[b];
                 }
                 try
                 {
@@ -697,7 +688,7 @@ namespace WindowsFormsApp1
                 Common.Bin_CRC_UInt16 = 0;
                 for (byte b = 0; b < 64; b += 1)
                 {
-                    Common.Bin_CRC_UInt16 += Common.uart_txbuf[(int)b];
+                    Common.Bin_CRC_UInt16 += Common.uart_txbuf[b];
                 }
                 try
                 {
@@ -729,7 +720,7 @@ namespace WindowsFormsApp1
                 Common.Bin_CRC_UInt16 = 0;
                 for (byte b = 0; b < 64; b += 1)
                 {
-                    Common.Bin_CRC_UInt16 += Common.uart_txbuf[(int)b];
+                    Common.Bin_CRC_UInt16 += Common.uart_txbuf[b];
                 }
                 try
                 {
@@ -757,7 +748,6 @@ namespace WindowsFormsApp1
                 {
                     return;
                 }
-                string startupPath = Application.StartupPath;
                 string text = "avrdude -C avrdude.conf -p m328p -c arduino -b 115200 -P " + com_port + " -U flash:w:UART_IIC_boot.hex";
                 Process process = new Process();
                 process.StartInfo.FileName = "cmd.exe";
