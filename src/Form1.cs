@@ -27,17 +27,15 @@ namespace WindowsFormsApp1
         /// </summary>
         private void File_selection()
         {
-            string text = "";
-            string path = Application.StartupPath;
-            int result;
-            string text2 = path + "/SlaveMachine.bin";
-            Common.File_Path = text2;
+            string hexDump = "";
+            string filePath = Application.StartupPath + "/SlaveMachine.bin";
+            Common.File_Path = filePath;
             // If SlaveMachine.bin is missing, this throws inside the constructor and the form is
             // never created.
-            FileStream input = new FileStream(text2, FileMode.Open, FileAccess.Read);
-            BinaryReader input2 = new BinaryReader(input);
-            Common.Bin_File_len = (int)input.Length;
-            result = Common.Bin_File_len;
+            FileStream stream = new FileStream(filePath, FileMode.Open, FileAccess.Read);
+            BinaryReader reader = new BinaryReader(stream);
+            Common.Bin_File_len = (int)stream.Length;
+            int remaining = Common.Bin_File_len;
             Common.Send_size = Common.Bin_File_len;
             // The first frame carries 48 file bytes and every later frame carries 56, so the
             // length is padded up to 48 + 56·k. For example, 1010 bytes gives (1010−48) % 56 = 10,
@@ -50,23 +48,23 @@ namespace WindowsFormsApp1
             // gives (1056−48)/56 = 18 chunks, so Page_size = 18·2 + 4 = 40. The upload ends once
             // the device reports a page above this.
             Common.Page_size = (Common.Send_size - 48) / 56 * 2 + 4;
-            Common.BIN_File = input2.ReadBytes(Common.Bin_File_len);
+            Common.BIN_File = reader.ReadBytes(Common.Bin_File_len);
             // Builds a hex dump of 16 bytes per line; the text stays local to this method.
             foreach (byte b in Common.BIN_File)
             {
-                if ((Common.Bin_File_len - result) % 16 == 0 && result != Common.Bin_File_len)
+                if ((Common.Bin_File_len - remaining) % 16 == 0 && remaining != Common.Bin_File_len)
                 {
-                    text += "\r\n";
+                    hexDump += "\r\n";
                 }
-                text += b.ToString("X2");
-                text += " ";
-                result--;
-                if (result == 0)
+                hexDump += b.ToString("X2");
+                hexDump += " ";
+                remaining--;
+                if (remaining == 0)
                 {
                     break;
                 }
             }
-            input2.Close();
+            reader.Close();
         }
 
         private void Refresh(object sender, EventArgs e)
@@ -81,28 +79,28 @@ namespace WindowsFormsApp1
         /// </summary>
         private void SearchAndAddSerialToComboBox(SerialPort MyPort, ComboBox MyBox)
         {
-            string[] array = new string[50];
+            string[] portNames = new string[50];
             MyBox.Items.Clear();
-            // The loop stops at 49 because the condition is num < 50.
-            int num = 1;
-            while (num < 50)
+            // The loop stops at 49 because the condition is number < 50.
+            int number = 1;
+            while (number < 50)
             {
                 try
                 {
-                    string text = "COM" + num.ToString();
-                    MyPort.PortName = text;
+                    string portName = "COM" + number.ToString();
+                    MyPort.PortName = portName;
                     MyPort.Open();
-                    array[num - 1] = text;
-                    MyBox.Items.Add(text);
+                    portNames[number - 1] = portName;
+                    MyBox.Items.Add(portName);
                     MyPort.Close();
                 }
                 catch
                 {
                 }
-                num++;
+                number++;
             }
-            // array[0] is set only when COM1 opened, so otherwise the box text becomes null.
-            MyBox.Text = array[0];
+            // portNames[0] is set only when COM1 opened, so otherwise the box text becomes null.
+            MyBox.Text = portNames[0];
         }
 
         /// <summary>
@@ -423,8 +421,8 @@ namespace WindowsFormsApp1
         {
             // The padded copy lets the last chunk read past the file end and get zeros instead of
             // going out of range.
-            byte[] array = new byte[Common.Send_size];
-            Array.ConstrainedCopy(Common.BIN_File, 0, array, 0, Common.Bin_File_len);
+            byte[] padded = new byte[Common.Send_size];
+            Array.ConstrainedCopy(Common.BIN_File, 0, padded, 0, Common.Bin_File_len);
             Array.Clear(Common.uart_txbuf, 0, Common.uart_txbuf.Length);
             if (this.serialPort1.IsOpen)
             {
@@ -434,7 +432,7 @@ namespace WindowsFormsApp1
                 // Two page numbers map to one chunk. For example, pages 5 and 6 read offset 48,
                 // and page 7 reads 48 + 56 = 104. A page below 5 would give a negative offset
                 // here.
-                Array.ConstrainedCopy(array, 48 + (Common.Update_Page - 5) / 2 * 56, Common.uart_txbuf, 8, 56);
+                Array.ConstrainedCopy(padded, 48 + (Common.Update_Page - 5) / 2 * 56, Common.uart_txbuf, 8, 56);
                 Common.Bin_CRC_UInt16 = 0;
                 for (byte b = 0; b < 64; b += 1)
                 {
@@ -458,8 +456,8 @@ namespace WindowsFormsApp1
         /// </summary>
         private void serialPort1_WriteStart()
         {
-            byte[] array = new byte[Common.Send_size];
-            Array.ConstrainedCopy(Common.BIN_File, 0, array, 0, Common.Bin_File_len);
+            byte[] padded = new byte[Common.Send_size];
+            Array.ConstrainedCopy(Common.BIN_File, 0, padded, 0, Common.Bin_File_len);
             Array.Clear(Common.uart_txbuf, 0, Common.uart_txbuf.Length);
             if (this.serialPort1.IsOpen)
             {
@@ -467,7 +465,7 @@ namespace WindowsFormsApp1
                 Common.uart_txbuf[4] = 3;
                 Common.uart_txbuf[12] = (byte)Common.Bin_File_len;
                 Common.uart_txbuf[13] = (byte)(Common.Bin_File_len >> 8);
-                Array.ConstrainedCopy(array, 0, Common.uart_txbuf, 16, 48);
+                Array.ConstrainedCopy(padded, 0, Common.uart_txbuf, 16, 48);
                 Common.Bin_CRC_UInt16 = 0;
                 for (byte b = 0; b < 64; b += 1)
                 {
@@ -748,7 +746,7 @@ namespace WindowsFormsApp1
                 {
                     return;
                 }
-                string text = "avrdude -C avrdude.conf -p m328p -c arduino -b 115200 -P " + com_port + " -U flash:w:UART_IIC_boot.hex";
+                string command = "avrdude -C avrdude.conf -p m328p -c arduino -b 115200 -P " + com_port + " -U flash:w:UART_IIC_boot.hex";
                 Process process = new Process();
                 process.StartInfo.FileName = "cmd.exe";
                 process.StartInfo.UseShellExecute = false;
@@ -760,7 +758,7 @@ namespace WindowsFormsApp1
                 // Drained as it comes, so that avrdude never blocks on a full pipe.
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
-                process.StandardInput.WriteLine(text);
+                process.StandardInput.WriteLine(command);
                 process.StandardInput.WriteLine("exit");
                 process.WaitForExit();
                 process.StandardInput.Close();
