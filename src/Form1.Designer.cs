@@ -63,7 +63,7 @@ namespace WindowsFormsApp1
             this.comboBox1.Name = "comboBox1";
             this.comboBox1.Size = new System.Drawing.Size(121, 20);
             this.comboBox1.TabIndex = 4;
-            this.comboBox1.DropDown += new System.EventHandler(this.Refresh);
+            this.comboBox1.DropDown += new System.EventHandler(this.comboBox1_DropDown);
             //
             // button4
             //

@@ -18,14 +18,14 @@ namespace WindowsFormsApp1
             this.SearchAndAddSerialToComboBox(this.serialPort1, this.comboBox1);
             // With no ports found, Count − 1 is −1, which means no selection.
             this.comboBox1.SelectedIndex = this.comboBox1.Items.Count - 1;
-            this.File_selection();
+            this.Load_bin_file();
         }
 
         /// <summary>
         /// Loads SlaveMachine.bin from the startup folder into Common and works out the padded send
         /// size and the page count that the upload and progress bar rely on.
         /// </summary>
-        private void File_selection()
+        private void Load_bin_file()
         {
             string hexDump = "";
             string filePath = Application.StartupPath + "/SlaveMachine.bin";
@@ -67,7 +67,7 @@ namespace WindowsFormsApp1
             reader.Close();
         }
 
-        private void Refresh(object sender, EventArgs e)
+        private void comboBox1_DropDown(object sender, EventArgs e)
         {
             this.SearchAndAddSerialToComboBox(this.serialPort1, this.comboBox1);
             this.comboBox1.SelectedIndex = this.comboBox1.Items.Count - 1;
@@ -133,7 +133,7 @@ namespace WindowsFormsApp1
                 this.textBox1.AppendText("驱动准备中...\r\n");
                 // avrdude opens the same COM port, so it has to finish before serialPort1.Open
                 // below, or the open fails.
-                this.Port_selection(this.comboBox1.Text);
+                this.Flash_boot_loader(this.comboBox1.Text);
                 this.button4.Enabled = true;
             }
             catch
@@ -736,7 +736,7 @@ namespace WindowsFormsApp1
         /// Flashes UART_IIC_boot.hex through avrdude, run by cmd.exe on the given port. The UI
         /// thread blocks until cmd exits.
         /// </summary>
-        private void Port_selection(string com_port)
+        private void Flash_boot_loader(string com_port)
         {
             try
             {
@@ -772,7 +772,7 @@ namespace WindowsFormsApp1
 
         private void button1_Click(object sender, EventArgs e)
         {
-            this.Port_selection("com6");
+            this.Flash_boot_loader("com6");
         }
 
         /// <summary>
