@@ -142,7 +142,7 @@ namespace WindowsFormsApp1
             }
             try
             {
-                Common.Bin_Update_Falg = false;
+                Common.Bin_Update_Flag = false;
                 this.serialPort1.BaudRate = 115200;
                 this.serialPort1.PortName = this.comboBox1.Text;
                 this.serialPort1.Open();
@@ -207,7 +207,7 @@ namespace WindowsFormsApp1
             if (this.serialPort1.IsOpen)
             {
                 Common.Inquire_EN = false;
-                Common.Bin_Update_Falg = true;
+                Common.Bin_Update_Flag = true;
                 // The first reply to 164 only logs this value; the device's page number takes over
                 // after that.
                 Common.Update_Page = 1;
@@ -267,7 +267,7 @@ namespace WindowsFormsApp1
                     // that checksum.
                     if (Common.Bin_CRC_UInt16 == (Common.uart_rcvbuf[0] | Common.uart_rcvbuf[1] << 8))
                     {
-                        if (Common.Bin_Update_Falg)
+                        if (Common.Bin_Update_Flag)
                         {
                             Thread.Sleep(15);
                             // The branch is chosen by the command byte of the last frame sent
@@ -281,15 +281,15 @@ namespace WindowsFormsApp1
                                         // The next page is the one the device reports plus one,
                                         // little-endian in bytes 4–5 as in the frames sent.
                                         Common.Update_Page = (Common.uart_rcvbuf[4] | Common.uart_rcvbuf[5] << 8) + 1;
-                                        Common.Auto_Update_Falg = true;
+                                        Common.Auto_Update_Flag = true;
                                         // Math.Min keeps the bar at most 100 while the page count
                                         // goes past Page_size on the last reply.
                                         this.progressBar1.Value = Math.Min(100, 100 * Common.Update_Page / Common.Page_size);
                                         if (Common.Update_Page > Common.Page_size)
                                         {
                                             this.progressBar1.Value = 100;
-                                            Common.Auto_Update_Falg = false;
-                                            Common.Bin_Update_Falg = false;
+                                            Common.Auto_Update_Flag = false;
+                                            Common.Bin_Update_Flag = false;
                                             Array.Clear(Common.uart_txbuf, 0, Common.uart_txbuf.Length);
                                             // Command 167 closes the upload. After the message
                                             // box, GOTO_APROM runs, and Close() raises
@@ -329,7 +329,7 @@ namespace WindowsFormsApp1
                                     // Reply to the 160 start frame: go straight to the first data
                                     // page.
                                     Common.Update_Page = Common.uart_rcvbuf[4] + 1;
-                                    Common.Auto_Update_Falg = true;
+                                    Common.Auto_Update_Flag = true;
                                     this.serialPort1_Writebytes();
                                 }
                             }
@@ -339,7 +339,7 @@ namespace WindowsFormsApp1
                                 // first 48 bytes.
                                 textBox1.AppendText("\r接收模式--" + Common.Update_Page + "\r\n\t");
                                 this.serialPort1_WriteStart();
-                                Common.Bin_Update_Falg = true;
+                                Common.Bin_Update_Flag = true;
                             }
                         }
                         // This runs after the update branch for the same reply, so one frame can
@@ -366,7 +366,7 @@ namespace WindowsFormsApp1
                                 case 174:
                                     // The 174 reply ends the probe sequence; the device is treated
                                     // as connected from here.
-                                    Common.Bin_Update_Falg = false;
+                                    Common.Bin_Update_Flag = false;
                                     // 更新界面布局
                                     this.label6.Text = "硬件连接成功";
                                     this.label6.ForeColor = Color.ForestGreen;
@@ -383,8 +383,8 @@ namespace WindowsFormsApp1
                     else
                     {
                         // A checksum mismatch cancels any upload in progress.
-                        Common.Auto_Update_Falg = false;
-                        Common.Bin_Update_Falg = false;
+                        Common.Auto_Update_Flag = false;
+                        Common.Bin_Update_Flag = false;
                         this.progressBar1.Value = 0;
                         // The reply to the boot-mode command (200) is not checked; any reply to it
                         // restarts the probe sequence.
@@ -794,11 +794,11 @@ namespace WindowsFormsApp1
             public static int Send_size;
             public static int Page_size;
             public static ushort Bin_CRC_UInt16;
-            public static bool Bin_Update_Falg;
+            public static bool Bin_Update_Flag;
             public static int Find_Page;
             public static int Update_Page;
             public static bool Inquire_EN;
-            public static bool Auto_Update_Falg;
+            public static bool Auto_Update_Flag;
             public static bool Link_EN;
             public static byte[] BIN_File = new byte[64];
             public static string File_Path = null;
