@@ -214,7 +214,7 @@ namespace WindowsFormsApp1
                 Array.Clear(Common.uart_txbuf, 0, Common.uart_txbuf.Length);
                 Common.uart_txbuf[0] = 164;
                 Common.uart_txbuf[4] = 1;
-                Common.Bin_CRC_UInt16 = 0;
+                Common.Frame_Checksum = 0;
                 try
                 {
                     // The checksum is a 16-bit sum of all 64 bytes, wrapping on overflow. The
@@ -222,7 +222,7 @@ namespace WindowsFormsApp1
                     // compares against it.
                     for (byte b = 0; b < 64; b += 1)
                     {
-                        Common.Bin_CRC_UInt16 += Common.uart_txbuf[b];
+                        Common.Frame_Checksum += Common.uart_txbuf[b];
                     }
                     this.serialPort1.Write(Common.uart_txbuf, 0, 64);
                     this.serialPort1.DiscardOutBuffer();
@@ -265,7 +265,7 @@ namespace WindowsFormsApp1
                     // A reply counts only if its first two bytes, little-endian, equal the
                     // checksum of the frame last sent. Any frame written after this point replaces
                     // that checksum.
-                    if (Common.Bin_CRC_UInt16 == (Common.uart_rcvbuf[0] | Common.uart_rcvbuf[1] << 8))
+                    if (Common.Frame_Checksum == (Common.uart_rcvbuf[0] | Common.uart_rcvbuf[1] << 8))
                     {
                         if (Common.Bin_Update_Flag)
                         {
@@ -302,10 +302,10 @@ namespace WindowsFormsApp1
                                             Common.uart_txbuf[10] = 182;
                                             Common.uart_txbuf[11] = 0;
                                             Common.uart_txbuf[12] = 1;
-                                            Common.Bin_CRC_UInt16 = 0;
+                                            Common.Frame_Checksum = 0;
                                             for (byte k = 0; k < 64; k += 1)
                                             {
-                                                Common.Bin_CRC_UInt16 += Common.uart_txbuf[k];
+                                                Common.Frame_Checksum += Common.uart_txbuf[k];
                                             }
                                             this.serialPort1.Write(Common.uart_txbuf, 0, 64);
                                             this.serialPort1.DiscardOutBuffer();
@@ -433,10 +433,10 @@ namespace WindowsFormsApp1
                 // and page 7 reads 48 + 56 = 104. A page below 5 would give a negative offset
                 // here.
                 Array.ConstrainedCopy(padded, 48 + (Common.Update_Page - 5) / 2 * 56, Common.uart_txbuf, 8, 56);
-                Common.Bin_CRC_UInt16 = 0;
+                Common.Frame_Checksum = 0;
                 for (byte b = 0; b < 64; b += 1)
                 {
-                    Common.Bin_CRC_UInt16 += Common.uart_txbuf[b];
+                    Common.Frame_Checksum += Common.uart_txbuf[b];
                 }
                 try
                 {
@@ -466,10 +466,10 @@ namespace WindowsFormsApp1
                 Common.uart_txbuf[12] = (byte)Common.Bin_File_len;
                 Common.uart_txbuf[13] = (byte)(Common.Bin_File_len >> 8);
                 Array.ConstrainedCopy(padded, 0, Common.uart_txbuf, 16, 48);
-                Common.Bin_CRC_UInt16 = 0;
+                Common.Frame_Checksum = 0;
                 for (byte b = 0; b < 64; b += 1)
                 {
-                    Common.Bin_CRC_UInt16 += Common.uart_txbuf[b];
+                    Common.Frame_Checksum += Common.uart_txbuf[b];
                 }
                 try
                 {
@@ -506,10 +506,10 @@ namespace WindowsFormsApp1
                                 Common.uart_txbuf[4] = 1;
                                 // Needs BIN_File to hold at least 48 bytes, or this copy throws.
                                 Array.ConstrainedCopy(Common.BIN_File, 0, Common.uart_txbuf, 16, 48);
-                                Common.Bin_CRC_UInt16 = 0;
+                                Common.Frame_Checksum = 0;
                                 for (byte b = 0; b < 64; b += 1)
                                 {
-                                    Common.Bin_CRC_UInt16 += Common.uart_txbuf[b];
+                                    Common.Frame_Checksum += Common.uart_txbuf[b];
                                 }
                                 // Clears stale input only before the first probe so the first
                                 // reply lines up with this frame.
@@ -522,10 +522,10 @@ namespace WindowsFormsApp1
                             case 1:
                                 Common.uart_txbuf[0] = 164;
                                 Common.uart_txbuf[4] = 1;
-                                Common.Bin_CRC_UInt16 = 0;
+                                Common.Frame_Checksum = 0;
                                 for (byte b = 0; b < 64; b += 1)
                                 {
-                                    Common.Bin_CRC_UInt16 += Common.uart_txbuf[b];
+                                    Common.Frame_Checksum += Common.uart_txbuf[b];
                                 }
                                 this.serialPort1.Write(Common.uart_txbuf, 0, 64);
                                 this.serialPort1.DiscardOutBuffer();
@@ -535,10 +535,10 @@ namespace WindowsFormsApp1
                             case 2:
                                 Common.uart_txbuf[0] = 166;
                                 Common.uart_txbuf[4] = 1;
-                                Common.Bin_CRC_UInt16 = 0;
+                                Common.Frame_Checksum = 0;
                                 for (byte b = 0; b < 64; b += 1)
                                 {
-                                    Common.Bin_CRC_UInt16 += Common.uart_txbuf[b];
+                                    Common.Frame_Checksum += Common.uart_txbuf[b];
                                 }
                                 this.serialPort1.Write(Common.uart_txbuf, 0, 64);
                                 this.serialPort1.DiscardOutBuffer();
@@ -548,10 +548,10 @@ namespace WindowsFormsApp1
                             case 3:
                                 Common.uart_txbuf[0] = 177;
                                 Common.uart_txbuf[4] = 1;
-                                Common.Bin_CRC_UInt16 = 0;
+                                Common.Frame_Checksum = 0;
                                 for (byte b = 0; b < 64; b += 1)
                                 {
-                                    Common.Bin_CRC_UInt16 += Common.uart_txbuf[b];
+                                    Common.Frame_Checksum += Common.uart_txbuf[b];
                                 }
                                 this.serialPort1.Write(Common.uart_txbuf, 0, 64);
                                 this.serialPort1.DiscardOutBuffer();
@@ -561,10 +561,10 @@ namespace WindowsFormsApp1
                             case 4:
                                 Common.uart_txbuf[0] = 162;
                                 Common.uart_txbuf[4] = 1;
-                                Common.Bin_CRC_UInt16 = 0;
+                                Common.Frame_Checksum = 0;
                                 for (byte b = 0; b < 64; b += 1)
                                 {
-                                    Common.Bin_CRC_UInt16 += Common.uart_txbuf[b];
+                                    Common.Frame_Checksum += Common.uart_txbuf[b];
                                 }
                                 this.serialPort1.Write(Common.uart_txbuf, 0, 64);
                                 this.serialPort1.DiscardOutBuffer();
@@ -573,10 +573,10 @@ namespace WindowsFormsApp1
                             case 5:
                                 Common.uart_txbuf[0] = 174;
                                 Common.uart_txbuf[4] = 1;
-                                Common.Bin_CRC_UInt16 = 0;
+                                Common.Frame_Checksum = 0;
                                 for (byte b = 0; b < 64; b += 1)
                                 {
-                                    Common.Bin_CRC_UInt16 += Common.uart_txbuf[b];
+                                    Common.Frame_Checksum += Common.uart_txbuf[b];
                                 }
                                 this.serialPort1.Write(Common.uart_txbuf, 0, 64);
                                 this.serialPort1.DiscardOutBuffer();
@@ -614,10 +614,10 @@ namespace WindowsFormsApp1
                 Common.uart_txbuf[9] = 252;
                 Common.uart_txbuf[10] = 115;
                 Common.uart_txbuf[12] = 255;
-                Common.Bin_CRC_UInt16 = 0;
+                Common.Frame_Checksum = 0;
                 for (byte b = 0; b < 64; b += 1)
                 {
-                    Common.Bin_CRC_UInt16 += Common.uart_txbuf[b];
+                    Common.Frame_Checksum += Common.uart_txbuf[b];
                 }
                 try
                 {
@@ -647,10 +647,10 @@ namespace WindowsFormsApp1
                 Common.uart_txbuf[9] = 252;
                 Common.uart_txbuf[10] = 115;
                 Common.uart_txbuf[12] = 255;
-                Common.Bin_CRC_UInt16 = 0;
+                Common.Frame_Checksum = 0;
                 for (byte b = 0; b < 64; b += 1)
                 {
-                    Common.Bin_CRC_UInt16 += Common.uart_txbuf[b];
+                    Common.Frame_Checksum += Common.uart_txbuf[b];
                 }
                 try
                 {
@@ -683,10 +683,10 @@ namespace WindowsFormsApp1
                 Common.uart_txbuf[9] = 251;
                 Common.uart_txbuf[10] = 115;
                 Common.uart_txbuf[12] = 255;
-                Common.Bin_CRC_UInt16 = 0;
+                Common.Frame_Checksum = 0;
                 for (byte b = 0; b < 64; b += 1)
                 {
-                    Common.Bin_CRC_UInt16 += Common.uart_txbuf[b];
+                    Common.Frame_Checksum += Common.uart_txbuf[b];
                 }
                 try
                 {
@@ -715,10 +715,10 @@ namespace WindowsFormsApp1
                 Common.uart_txbuf[9] = 251;
                 Common.uart_txbuf[10] = 115;
                 Common.uart_txbuf[12] = 255;
-                Common.Bin_CRC_UInt16 = 0;
+                Common.Frame_Checksum = 0;
                 for (byte b = 0; b < 64; b += 1)
                 {
-                    Common.Bin_CRC_UInt16 += Common.uart_txbuf[b];
+                    Common.Frame_Checksum += Common.uart_txbuf[b];
                 }
                 try
                 {
@@ -786,14 +786,14 @@ namespace WindowsFormsApp1
 
         /// <summary>
         /// Process-wide state, used on the UI thread alone. uart_txbuf always holds the last frame
-        /// sent, and Bin_CRC_UInt16 holds its checksum.
+        /// sent, and Frame_Checksum holds its checksum.
         /// </summary>
         private struct Common
         {
             public static int Bin_File_len;
             public static int Send_size;
             public static int Page_size;
-            public static ushort Bin_CRC_UInt16;
+            public static ushort Frame_Checksum;
             public static bool Bin_Update_Flag;
             public static int Find_Page;
             public static int Update_Page;
